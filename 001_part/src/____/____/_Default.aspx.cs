@@ -1,0 +1,12 @@
+using System;
+
+namespace 博客实例
+{
+    public partial class _Default : System.Web.UI.Page
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+
+        }
+    }
+}
