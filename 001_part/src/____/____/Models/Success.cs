@@ -1,0 +1,7 @@
+namespace Models
+{
+    public class Success
+    {
+        public string Msg { get; set; }
+    }
+}

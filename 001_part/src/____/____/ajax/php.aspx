@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="php.aspx.cs" Inherits="博客实例.ajax.AjaxDataPage" %>
