@@ -1,7 +1,8 @@
 #!/bin/bash
 # Builds the site and serves it at http://127.0.0.1:8080/ until stopped (Ctrl-C):
 # the SQL Server stand-in (stubs/sqlserver.py) on 127.0.0.1:1433, serving DATA_DIR/<database>.db
-# (default data/) with the login sa / secret, fastcgi-mono-server4 on 127.0.0.1:9000 and nginx.
+# (default data/) with the login sa / $SQL_PASSWORD (default secret), fastcgi-mono-server4 on
+# 127.0.0.1:9000 and nginx.
 set -e
 cd "$(dirname "$0")"
 root=$PWD
@@ -12,7 +13,7 @@ mkdir -p run/tmp "$data"
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; wait' EXIT
 trap 'exit 0' INT TERM
-python3 stubs/sqlserver.py --data "$data" --user sa --password secret &
+python3 stubs/sqlserver.py --data "$data" --user sa --password "${SQL_PASSWORD:-secret}" &
 pids+=($!)
 fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:9000 &
 pids+=($!)

@@ -43,6 +43,11 @@ namespace 博客实例.ajax
         private void GetGridData()
         {
             Access ms = new Access();
+            if (Session["SqlConnString"] == null)
+            {
+                this.ResponseMsg("数据库连接未保存！");
+                return;
+            }
             ms.SqlConnSting = Session["SqlConnString"].ToString();
             ms.DataBase = Session["DataBase"].ToString();
             string tablename = Session["TableName"] == null ? string.Empty : Session["TableName"].ToString();
@@ -84,6 +89,11 @@ namespace 博客实例.ajax
             }
             Session["TableName"] = tableName;
             Access ms = new Access();
+            if (Session["SqlConnString"] == null)
+            {
+                this.ResponseMsg("数据库连接未保存！");
+                return;
+            }
             ms.SqlConnSting = Session["SqlConnString"].ToString();
             ms.DataBase = Session["DataBase"].ToString();
             string sql = string.Format("select top 1 * from {0}", QuoteName(tableName));
@@ -154,7 +164,7 @@ namespace 博客实例.ajax
             string database = Request["database"].ToString();
             string userid = Request["userid"].ToString();
             string password = Request["password"].ToString();
-            ms.SqlConnSting = string.Format(oldconn, datasource, database, userid, password);
+            ms.SqlConnSting = string.Format(oldconn, QuoteConnValue(datasource), QuoteConnValue(database), QuoteConnValue(userid), QuoteConnValue(password));
             bool result = ms.TestConn();
             if (result)
             {
@@ -179,6 +189,10 @@ namespace 博客实例.ajax
         private static string QuoteName(string name)
         {
             return "[" + name.Replace("]", "]]") + "]";
+        }
+        private static string QuoteConnValue(string value)
+        {
+            return "'" + value.Replace("'", "''") + "'";
         }
     }
 }
