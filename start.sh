@@ -6,7 +6,7 @@
 set -e
 cd "$(dirname "$0")"
 root=$PWD
-web=$root/001_part/src/____/____
+web=$root/博客实例
 data=${DATA_DIR:-$root/data}
 dotnet build "$web/博客实例.csproj" -nologo -v q
 mkdir -p run/tmp "$data"
